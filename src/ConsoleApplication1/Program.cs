@@ -184,7 +184,7 @@ namespace ConsoleApplication1
 
             return true;
         }
-        private static void BinFileLoadFaild()
+        private static void BinFileLoadFailed()
         {
 
             Console.WriteLine("plan:Fail !");
@@ -275,7 +275,7 @@ namespace ConsoleApplication1
                 if (!result)
                 {
                     fs.Close();
-                    BinFileLoadFaild();
+                    BinFileLoadFailed();
                     return;
                 }
                 addr = addr + 4;
@@ -296,7 +296,7 @@ namespace ConsoleApplication1
                 if (!result)
                 {
                     fs.Close();
-                    BinFileLoadFaild();
+                    BinFileLoadFailed();
                     return;
                 }
                 addr = addr + 4;
@@ -318,7 +318,7 @@ namespace ConsoleApplication1
                 {
 
                     fs.Close();
-                    BinFileLoadFaild();
+                    BinFileLoadFailed();
                     return;
                 }
                 addr = addr + 4;
@@ -330,7 +330,7 @@ namespace ConsoleApplication1
                 {
                     Console.WriteLine("Verify ：:" + Convert.ToString(wBuf[i], 16) + " :" + Convert.ToString(data, 16) + i + " !", "Error");
                     fs.Close();
-                    BinFileLoadFaild();
+                    BinFileLoadFailed();
                     return;
 
                 }

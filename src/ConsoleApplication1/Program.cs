@@ -153,7 +153,7 @@ namespace ConsoleApplication1
 
 
         }
-        private static bool Jlink_MemClt32(bool read, uint addr, ref uint data, uint len)
+        private static bool Jlink_MemCtl32(bool read, uint addr, ref uint data, uint len)
         {
             byte status = 0;
 
@@ -271,7 +271,7 @@ namespace ConsoleApplication1
 
             for (int i = 0; i < wBuf.Length + 10; i++)
             {
-                result = Jlink_MemClt32(false, addr, ref data, 1);
+                result = Jlink_MemCtl32(false, addr, ref data, 1);
                 if (!result)
                 {
                     fs.Close();
@@ -292,7 +292,7 @@ namespace ConsoleApplication1
             addr = staddr;
             for (int i = 0; i < wBuf.Length; i++)
             {
-                result = Jlink_MemClt32(false, addr, ref wBuf[i], 1);
+                result = Jlink_MemCtl32(false, addr, ref wBuf[i], 1);
                 if (!result)
                 {
                     fs.Close();
@@ -313,7 +313,7 @@ namespace ConsoleApplication1
             for (int i = 0; i < wBuf.Length; i++)
             {
 
-                result = Jlink_MemClt32(true, addr, ref data, 1);
+                result = Jlink_MemCtl32(true, addr, ref data, 1);
                 if (!result)
                 {
 

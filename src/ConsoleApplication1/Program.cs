@@ -246,7 +246,7 @@ namespace ConsoleApplication1
         public static void BinFileLoad(string binFilePath)
         {
             JlinkConnecting();
-            uint staddr = Convert.ToUInt32("0", 16);
+            uint staddr = 0;
             FileStream fs = new FileStream(binFilePath, FileMode.Open, FileAccess.Read);
             byte[] tempFileBuff = new byte[fs.Length];
             fs.Read(tempFileBuff, 0, (int)fs.Length);
